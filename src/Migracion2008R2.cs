@@ -189,18 +189,18 @@ namespace MigracionEncryptedBDSIAG
 
 
             String serviceName = "SIAGSyncWindowsService";
-            // Example: if the System folder is C:\Windows\System32, frameworks is C:\Windows and
-            // ruta is C:\SiagSyncSrvW.
-            String frameworks = Path.GetDirectoryName(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System));
-            String ruta = Path.GetPathRoot(frameworks) + "SiagSyncSrvW";
-            String frameworkFolder = frameworks + @"\Microsoft.NET\Framework\v2.0.50727\";
-            String servicePath = ruta + @"\" + serviceName.Trim() + ".exe"; 
             
             ServiceController[] services = ServiceController.GetServices();
             foreach (ServiceController service in services)
             {
                 if (service.ServiceName.ToUpper() == serviceName.ToUpper())
                 {
+                    // Example: if the System folder is C:\Windows\System32, frameworks is C:\Windows and
+                    // ruta is C:\SiagSyncSrvW.
+                    String frameworks = Path.GetDirectoryName(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System));
+                    String ruta = Path.GetPathRoot(frameworks) + "SiagSyncSrvW";
+                    String frameworkFolder = frameworks + @"\Microsoft.NET\Framework\v2.0.50727\";
+                    String servicePath = ruta + @"\" + serviceName.Trim() + ".exe"; 
 
                     Process pro = new Process();
                     ProcessStartInfo startInfo = new ProcessStartInfo();
@@ -224,16 +224,16 @@ namespace MigracionEncryptedBDSIAG
 
 
             String serviceName = "SIAGSyncWindowsService";
-            String frameworks = Path.GetDirectoryName(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System));
-            String ruta = Path.GetPathRoot(frameworks) + "SiagSyncSrvW";
-            String frameworkFolder = frameworks + @"\Microsoft.NET\Framework\v4.0.30319\";
-            String servicePath = ruta + @"\" + serviceName.Trim() + ".exe";
 
             ServiceController[] services = ServiceController.GetServices();
             foreach (ServiceController service in services)
             {
                 if (service.ServiceName.ToUpper() == serviceName.ToUpper())
                 {
+                    String frameworks = Path.GetDirectoryName(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System));
+                    String ruta = Path.GetPathRoot(frameworks) + "SiagSyncSrvW";
+                    String frameworkFolder = frameworks + @"\Microsoft.NET\Framework\v4.0.30319\";
+                    String servicePath = ruta + @"\" + serviceName.Trim() + ".exe";
 
                     Process pro = new Process();
                     ProcessStartInfo startInfo = new ProcessStartInfo();
