@@ -1,0 +1,9 @@
+-- Seed for the SQL Server stand-in (run with -sql SQLEXPRESS): the BDSIAG of the 2005 instance,
+-- its keys made by Program.CREATE_KEY's statement, and a table with rows.
+CREATE DATABASE [BDSIAG]
+GO
+USE [BDSIAG]
+CREATE ASYMMETRIC KEY BDSIAG_ASKEY WITH ALGORITHM = RSA_2048 ENCRYPTION BY PASSWORD = '<ENCRYPTION_KEY_PASSWORD>' CREATE SYMMETRIC KEY BDSIAG_SKEY WITH KEY_SOURCE = 'Encriptacion por llave asimetrica con Triple DES',  IDENTITY_VALUE = 'SeguridadBDSIAG',	 ALGORITHM = TRIPLE_DES ENCRYPTION BY ASYMMETRIC KEY BDSIAG_ASKEY 
+GO
+CREATE TABLE Unidades (Id INTEGER PRIMARY KEY, Nombre TEXT);
+INSERT INTO Unidades VALUES (1, 'Unidad Norte'), (2, 'Unidad Sur');
