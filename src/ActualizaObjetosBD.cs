@@ -156,7 +156,7 @@ namespace MigracionEncryptedBDSIAG
         {
 
             string sSql;
-            sSql = "use [BDSIAG] OPEN SYMMETRIC KEY BDSIAG_SKEY DECRYPTION BY ASYMMETRIC KEY BDSIAG_ASKEY WITH PASSWORD = '<CLAVE_LLAVE_ASIMETRICA>'";                            
+            sSql = "use [BDSIAG] OPEN SYMMETRIC KEY BDSIAG_SKEY DECRYPTION BY ASYMMETRIC KEY BDSIAG_ASKEY WITH PASSWORD = '" + Utils.gsPasswordEncriptacion + "'";                            
             try
             {
                 conexionDao.ExecuteQuery(sSql);
