@@ -88,6 +88,7 @@ namespace MigracionEncryptedBDSIAG
                     RESTORE_DATABASE_2005(conexionDaoSuper);
 
                     conexionDao = new DataAccess();
+                    conexionDao.BeginConection2005();
                     conexionDao.BeginTransaction();
                     Console.WriteLine("Abriendo Llaves ...  ");
                     // Symmetric keys are opened per session, so the key is opened on the same
