@@ -71,6 +71,15 @@ namespace MigracionEncryptedBDSIAG.Tests
             return salida;
         }
 
+        /// <summary>
+        /// Writes one of the programs' XML files beside them, then runs the program.
+        /// </summary>
+        public string Ejecutar(string exe, string archivoXml, string xml)
+        {
+            File.WriteAllText(Path.Combine(Programa, archivoXml), xml);
+            return Ejecutar(exe);
+        }
+
         Process Iniciar(string exe, string argumentos)
         {
             ProcessStartInfo inicio = new ProcessStartInfo("mono", "\"" + exe + "\" " + argumentos);

@@ -16,8 +16,7 @@ namespace MigracionEncryptedBDSIAG.Tests
 
         public string MigrarPiloto(string xml)
         {
-            File.WriteAllText(Path.Combine(Programa, "ScriptMigracionPiloto.xml"), xml);
-            return Ejecutar("MigracionPilotoEjemplo.exe");
+            return Ejecutar("MigracionPilotoEjemplo.exe", "ScriptMigracionPiloto.xml", xml);
         }
     }
 

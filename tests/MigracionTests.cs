@@ -25,8 +25,7 @@ namespace MigracionEncryptedBDSIAG.Tests
 
         public string ActualizarObjetos(string xml)
         {
-            File.WriteAllText(Path.Combine(Programa, "ActualizaUnidadesBD.xml"), xml);
-            return Ejecutar("MigracionEncryptedBDSIAG.exe");
+            return Ejecutar("MigracionEncryptedBDSIAG.exe", "ActualizaUnidadesBD.xml", xml);
         }
     }
 
