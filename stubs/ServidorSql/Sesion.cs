@@ -246,10 +246,14 @@ namespace ServidorSql
                         salida.Write((byte)0xD1);
                         foreach (string valor in fila)
                         {
-                            string texto4000 = valor == null ? null : valor.Substring(0, Math.Min(valor.Length, 4000));
-                            salida.Write(valor == null ? (ushort)0xFFFF : (ushort)(texto4000.Length * 2));
-                            if (valor != null)
-                                salida.Write(Encoding.Unicode.GetBytes(texto4000));
+                            if (valor == null)
+                            {
+                                salida.Write((ushort)0xFFFF);
+                                continue;
+                            }
+                            byte[] bytes = Encoding.Unicode.GetBytes(valor.Substring(0, Math.Min(valor.Length, 4000)));
+                            salida.Write((ushort)bytes.Length);
+                            salida.Write(bytes);
                         }
                     }
                 }
@@ -345,10 +349,7 @@ namespace ServidorSql
                 {
                     if ((m = Coincide(usar, texto, ref posicion)) != null)
                     {
-                        string[] nueva = instancia.Base(m.Groups[1].Value);
-                        if (nueva == null)
-                            throw new ErrorSql(911, "Database '" + m.Groups[1].Value + "' does not exist. Make sure that the name is entered correctly.");
-                        baseActual = nueva[0];
+                        baseActual = Existente(m.Groups[1].Value)[0];
                         resultados.Add(new Resultado { Base = baseActual });
                     }
                     else if ((m = Coincide(consultarBase, texto, ref posicion)) != null)
@@ -382,11 +383,13 @@ namespace ServidorSql
                     {
                         FueraDeTransaccion("CREATE DATABASE");
                         string nombre = m.Groups[1].Value;
+                        string datos = Path.Combine(instancia.CarpetaDatos, nombre + ".MDF");
+                        string log = Path.Combine(instancia.CarpetaDatos, nombre + ".LDF");
                         Nueva(nombre);
-                        using (SqliteConnection nueva = Instancia.Abrir(Path.Combine(instancia.CarpetaDatos, nombre + ".MDF")))
+                        using (SqliteConnection nueva = Instancia.Abrir(datos))
                             Instancia.Sql(nueva, "PRAGMA user_version = " + instancia.Nivel);
-                        File.WriteAllBytes(Path.Combine(instancia.CarpetaDatos, nombre + ".LDF"), new byte[0]);
-                        instancia.Registrar(nombre, Path.Combine(instancia.CarpetaDatos, nombre + ".MDF"), Path.Combine(instancia.CarpetaDatos, nombre + ".LDF"), nombre + "_Data", nombre + "_Log");
+                        File.WriteAllBytes(log, new byte[0]);
+                        instancia.Registrar(nombre, datos, log, nombre + "_Data", nombre + "_Log");
                     }
                     else if ((m = Coincide(borrarBase, texto, ref posicion)) != null)
                     {
@@ -417,14 +420,14 @@ namespace ServidorSql
                         string[] simetrica = Clave(m.Groups[1].Value);
                         string[] asimetrica = Clave(m.Groups[2].Value);
                         if (simetrica == null || simetrica[0] == null || asimetrica == null)
-                            throw new ErrorSql(15151, "Cannot find the symmetric key '" + m.Groups[1].Value + "', because it does not exist or you do not have permission.");
+                            throw SimetricaNoEncontrada(m.Groups[1].Value);
                         if (!simetrica[0].Equals(m.Groups[2].Value, StringComparison.OrdinalIgnoreCase) || asimetrica[1] != Valor(m, 3))
                             throw new ErrorSql(15466, "An error occurred during decryption.");
                     }
                     else if ((m = Coincide(cerrarSimetrica, texto, ref posicion)) != null)
                     {
                         if (Clave(m.Groups[1].Value) == null)
-                            throw new ErrorSql(15151, "Cannot find the symmetric key '" + m.Groups[1].Value + "', because it does not exist or you do not have permission.");
+                            throw SimetricaNoEncontrada(m.Groups[1].Value);
                     }
                     else
                     {
@@ -442,6 +445,11 @@ namespace ServidorSql
                 if (!enTransaccion)
                     CerrarConexion();
             }
+        }
+
+        static ErrorSql SimetricaNoEncontrada(string nombre)
+        {
+            return new ErrorSql(15151, "Cannot find the symmetric key '" + nombre + "', because it does not exist or you do not have permission.");
         }
 
         static Match Coincide(Regex patron, string texto, ref int posicion)
