@@ -28,8 +28,14 @@ namespace MigracionEncryptedBDSIAG
             DataAccess da = new DataAccess();
 
             da.BeginConection2008R2();
-            da.ExecuteQuery("ALTER DATABASE BDSIAG SET COMPATIBILITY_LEVEL = 100");
-            da.CloseConn();
+            try
+            {
+                da.ExecuteQuery("ALTER DATABASE BDSIAG SET COMPATIBILITY_LEVEL = 100");
+            }
+            finally
+            {
+                da.CloseConn();
+            }
             da = null;
         }
 
@@ -40,13 +46,13 @@ namespace MigracionEncryptedBDSIAG
 
             DataAccess da = null;
             Boolean exitoso = false;
+            StreamWriter escribeEnArchivo = null;
             try
             {
 
                 Console.WriteLine("Actualización de Objetos de BD");
-                StreamWriter escribeEnArchivo = null;
                 
-                escribeEnArchivo = new StreamWriter(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\log.txt", true, System.Text.Encoding.ASCII);
+                escribeEnArchivo = new StreamWriter(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\log.txt", true, System.Text.Encoding.UTF8);
                 escribeEnArchivo.WriteLine("Log de salida de actualización de objetos de BD [" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + "] \n\n");
                
                 XmlDocument doc = new XmlDocument();
@@ -143,6 +149,9 @@ namespace MigracionEncryptedBDSIAG
             {
                 if (da != null)
                     da.CloseConn();
+
+                if (escribeEnArchivo != null)
+                    escribeEnArchivo.Close();
 
                 // Waits for Enter on every path, so the console window stays open.
                 System.Console.ReadLine();

@@ -26,6 +26,16 @@ namespace MigracionEncryptedBDSIAG
             sqlConnection = new SqlConnection(GetConnection2005());
             sqlConnection.Open();
         }
+        /// <summary>
+        /// The same connection with another sa password, such as the one the migration sets.
+        /// </summary>
+        public void BeginConection2005(string passwordSa)
+        {
+            SqlConnectionStringBuilder sConn = new SqlConnectionStringBuilder(GetConnection2005());
+            sConn.Password = passwordSa;
+            sqlConnection = new SqlConnection(sConn.ConnectionString);
+            sqlConnection.Open();
+        }
         public void BeginConection2008R2()
         {
             // Each call assigns a new connection to the field, so later commands go to the newest
@@ -121,6 +131,8 @@ namespace MigracionEncryptedBDSIAG
                 {
                     bEncontrado = true;
                 }
+                // Closed here, or the connection refuses its next command.
+                rd.Close();
 
                 return bEncontrado; 
             }

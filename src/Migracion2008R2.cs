@@ -25,12 +25,13 @@ namespace MigracionEncryptedBDSIAG
             DataAccess da = null;
             DataAccess da2 = null;
             Boolean exitoso = false;
+            Boolean sql2005Detenido = false;
             try
             {
 
                 Console.Title = "Migración Upgrade BD 2005 a 2008 R2";
 
-                escribeEnArchivo = new StreamWriter(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\log.txt", true, System.Text.Encoding.ASCII);
+                escribeEnArchivo = new StreamWriter(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\log.txt", true, System.Text.Encoding.UTF8);
                 escribeEnArchivo.WriteLine("Log de salida migracion [" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + "] \n\n");
 
                 System.Console.WriteLine("-- ------------------------------------------------------------");
@@ -62,8 +63,8 @@ namespace MigracionEncryptedBDSIAG
 
                     escribeEnArchivo.WriteLine("-->>Entrada: [" + DateTime.Now.ToShortTimeString() + "] <<--. Eliminar BDSIAG BAK 2005. \n\n");
                     // The backup uses NOINIT, which appends to an existing file. Deleting it first
-                    // leaves only this run's backup set. The catch block also treats the file's
-                    // presence as a sign that the run got past this point.
+                    // leaves only this run's backup set. Once da is set below, the catch block also
+                    // treats the file's presence as a sign that the run got past this point.
                     if (File.Exists(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK"))
                         File.Delete(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK");
 
@@ -91,6 +92,7 @@ namespace MigracionEncryptedBDSIAG
                     escribeEnArchivo.WriteLine("-->>Entrada: [" + DateTime.Now.ToShortTimeString() + "] <<--. Se detiene el Servicio de SQL 2005. \n\n");
                     // The SQLEXPRESS service must be stopped so the MDF and LDF files are not
                     // locked and are consistent when copied.
+                    sql2005Detenido = true;
                     STOP_SQLSERVICE();
 
                     escribeEnArchivo.WriteLine("-->>Entrada: [" + DateTime.Now.ToShortTimeString() + "] <<--. Se copia archivo BDSIAG.MDF. \n\n");
@@ -149,13 +151,27 @@ namespace MigracionEncryptedBDSIAG
 
                 escribeEnArchivo.WriteLine("-->>Entrada: [" + DateTime.Now.ToShortTimeString() + "] <<--.  Error en la ejecución de la migración de la BD: " + ex.Message + System.Environment.NewLine);
 
-                // If the backup file exists, the BDSIAG copy on SIAG is dropped. The sa login is
-                // then set back to the SQLEXPRESS password, because exitoso is false here.
-                if (File.Exists(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK"))
+                // If this run made the backup file, the BDSIAG copy on SIAG is dropped if it was
+                // attached. The sa login is then set back to the SQLEXPRESS password, because
+                // exitoso is false here.
+                if (da != null && File.Exists(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK"))
                 {
                     System.Console.WriteLine("Borrando BDSIAG 2008 R2...  ");
-                    DROP_DATABASE_2008R2(da2);
+                    // SIAG may have been restarted since da2 connected.
+                    da2.CloseConn();
+                    da2.BeginConection2008R2();
+                    if (EXIST_DATABASE_2008R2(da2))
+                        DROP_DATABASE_2008R2(da2);
                     System.Console.WriteLine("Actualizando Password BDSIAG 2005...  ");
+                    // Stopping SQLEXPRESS cut da's connection, and sa has had the migration
+                    // password since; a failed copy leaves SQLEXPRESS stopped.
+                    if (sql2005Detenido)
+                    {
+                        if (new ServiceController("MSSQL$SQLEXPRESS").Status == ServiceControllerStatus.Stopped)
+                            START_SQLSERVICE();
+                        da.CloseConn();
+                        da.BeginConection2005("<PASSWORD_SA_MIGRACION>");
+                    }
                     UPDATE_PASS_BDSIAG(da, exitoso);
                 }
                 System.Console.WriteLine("Presione una tecla para terminar...  ");

@@ -25,14 +25,15 @@ namespace MigracionEncryptedBDSIAG
             DataAccess conexionDao = null;
             DataAccess conexionDaoSuper = null;
             bool errores = false;
+            bool servicioCambiado = false;
+            bool restaurada = false;
+            StreamWriter wLog = null;
 
             try
             {
                 Console.Title = "Migración Encriptada Piloto";
-                StreamWriter wLog = null;
-                // Appends to log.txt beside the executable. ASCII encoding writes any non-ASCII
-                // character of a statement as '?'.
-                wLog = new StreamWriter(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\" + "log.txt", true, Encoding.ASCII);
+                // Appends to log.txt beside the executable.
+                wLog = new StreamWriter(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\" + "log.txt", true, Encoding.UTF8);
                 wLog.WriteLine("Log de salida migracion [" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + "] " + "\n\n");
                 XmlDocument xmlDocSentencias = new XmlDocument();
                 string ruta = "";
@@ -58,8 +59,9 @@ namespace MigracionEncryptedBDSIAG
 
                 Console.WriteLine("Reiniciando Servicio de Windows ...  ");
                 // If the sync service is running, this call stops it; the second call after the
-                // drop starts it again.
+                // drop starts it again, or finally does on any other path.
                 ReiniciaServicioWin();
+                servicioCambiado = true;
 
                 Console.WriteLine("Reiniciando Servicio de SQL ...  ");
                 ServiceController ctl = new ServiceController("MSSQL$SQLEXPRESS");
@@ -86,6 +88,7 @@ namespace MigracionEncryptedBDSIAG
                 {
                     Console.WriteLine("RESTORE_DATABASE ...  ");
                     RESTORE_DATABASE_2005(conexionDaoSuper);
+                    restaurada = true;
 
                     conexionDao = new DataAccess();
                     conexionDao.BeginConection2005();
@@ -136,9 +139,11 @@ namespace MigracionEncryptedBDSIAG
                     conexionDao.CloseConn();
                     Console.WriteLine("DROP_BDSIAG_2005 ...  ");
                     DROP_BDSIAG_2005(conexionDaoSuper);
+                    restaurada = false;
 
                     // Second toggle: starts again the sync service stopped at the beginning.
                     ReiniciaServicioWin();
+                    servicioCambiado = false;
                     conexionDaoSuper.CloseConn();
                     if (errores)
                     {
@@ -166,10 +171,8 @@ namespace MigracionEncryptedBDSIAG
                 if (conexionDao != null)
                     if (!errores)
                         conexionDao.RollBackTransaction();
-                // The backup file's presence is the test for whether a restore may have run. If
-                // BDSIAG_2005 was never created, this DROP throws out of the catch block, and
-                // finally still closes both connections.
-                if (conexionDaoSuper != null && File.Exists(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK"))
+                // BDSIAG_2005 is dropped only if it was restored and not yet dropped.
+                if (restaurada)
                 {
                     Console.WriteLine("Eliminando el Respaldo...  ");
                     DROP_BDSIAG_2005(conexionDaoSuper);
@@ -184,6 +187,15 @@ namespace MigracionEncryptedBDSIAG
                 if (conexionDao != null)
                 {
                     conexionDao.CloseConn();
+                }
+                if (wLog != null)
+                {
+                    wLog.Close();
+                }
+                // The sync service stopped at the beginning is started again on every path.
+                if (servicioCambiado)
+                {
+                    ReiniciaServicioWin();
                 }
                 // Keeps the console open on every path, matching the "press a key" messages.
                 Console.ReadLine();

@@ -68,11 +68,13 @@ namespace MigracionEncryptedBDSIAG
 
         /// <summary>
         /// Writes to the same BDSIAG_2005.BAK the restore methods read. NOINIT appends a backup set
-        /// to an existing file instead of overwriting it, and RESTORE without FILE reads the first
-        /// set. STATS = 10 reports progress every 10 percent.
+        /// to an existing file and RESTORE without FILE reads the first set, so an earlier file is
+        /// deleted first. STATS = 10 reports progress every 10 percent.
         /// </summary>
         static bool BACKUP_DATABASE(DataAccess conexionDao)
         {
+            if (File.Exists(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK"))
+                File.Delete(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK");
 
             string path = (System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK").Replace("'", "''");
             string sql = "BACKUP DATABASE [BDSIAG] TO  DISK = N'" + path + "' WITH NOFORMAT, NOINIT,  NAME = N'bdsiag-Completa Base de datos Copia de seguridad', SKIP, NOREWIND, NOUNLOAD,  STATS = 10 ";

@@ -62,13 +62,14 @@ namespace MigracionEncryptedBDSIAG.Tests
         }
 
         [Fact]
-        public void MigracionPiloto_SinRespaldo_LoInforma()
+        public void MigracionPiloto_SinRespaldo_LoInformaYDejaElServicioEnMarcha()
         {
             string respaldo = Path.Combine(entorno.Programa, "BDSIAG_2005.BAK");
             File.Move(respaldo, respaldo + ".aparte");
             try
             {
                 Assert.Contains("No existe el archivo de recuperacion!", entorno.MigrarPiloto("<Script/>"));
+                Assert.Equal("Running", entorno.Servicio("SIAGSyncWindowsService"));
             }
             finally
             {

@@ -65,6 +65,25 @@ namespace MigracionEncryptedBDSIAG.Tests
         }
 
         [Fact]
+        public void Migracion_ConRespaldoAnteriorYSiagDetenido_InformaElErrorSinBorrarNada()
+        {
+            string siag = Path.Combine(programa.Carpeta, "servicios", "MSSQL$SIAG");
+            File.WriteAllText(siag, "Stopped");
+            try
+            {
+                string salida = programa.Ejecutar("MigracionEncryptedBDSIAG.exe");
+
+                Assert.Contains("Error en la ejecución de la migración", salida);
+                Assert.DoesNotContain("Borrando BDSIAG 2008 R2", salida);
+                Assert.Contains("Presione una tecla para terminar", salida);
+            }
+            finally
+            {
+                File.WriteAllText(siag, "Running");
+            }
+        }
+
+        [Fact]
         public void NivelCompatibilidad_BDSIAGEnSiagQuedaEn100()
         {
             Assert.Equal("100", Entorno.Consultar("SIAG", Entorno.ClaveSa2008R2, "USE [master] Select * From Sys.Databases Where name = 'BDSIAG'").Single()[1]);
@@ -98,6 +117,25 @@ namespace MigracionEncryptedBDSIAG.Tests
             string salida = programa.ActualizarObjetos("<Sentencias/>");
 
             Assert.Contains("Error en la ejecución de la Actualización de Objetos", salida);
+        }
+    }
+
+    public class MigracionFallidaTests
+    {
+        [Fact]
+        public void Migracion_FallidaAlAdjuntar_DevuelveLaClaveSa2005()
+        {
+            using (Entorno entorno = new Entorno(false))
+            {
+                // A folder where SIAG's BDSIAG.MDF goes makes the attach fail, after the sa password change and the copy.
+                Directory.CreateDirectory(Path.Combine(entorno.Carpeta, "servidor", "SIAG", "Data", "BDSIAG.MDF"));
+
+                string salida = entorno.Ejecutar("MigracionEncryptedBDSIAG.exe");
+
+                Assert.Contains("Error en la ejecución de la migración", salida);
+                Assert.Contains("Presione una tecla para terminar", salida);
+                Assert.Single(Entorno.Consultar("SQLEXPRESS", Entorno.ClaveSa2005, "SELECT 1"));
+            }
         }
     }
 }
