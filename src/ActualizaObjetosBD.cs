@@ -45,7 +45,7 @@ namespace MigracionEncryptedBDSIAG
         {
 
             DataAccess da = null;
-            Boolean exitoso = false;
+            Boolean errores = false;
             StreamWriter escribeEnArchivo = null;
             try
             {
@@ -68,10 +68,11 @@ namespace MigracionEncryptedBDSIAG
                     myXMLfile = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + @"\" + archivoXML;
 
                 doc.Load(myXMLfile);
-                XmlNodeList root = doc.GetElementsByTagName("Script");
+                XmlNodeList listaTagsScript = doc.GetElementsByTagName("Script");
                 // Only Sentencia elements under the first Script element are run. With no Script
-                // element, root[0] is null and the cast throws, which the outer catch reports.
-                XmlNodeList aux = ((XmlElement)root[0]).GetElementsByTagName("Sentencia");
+                // element, listaTagsScript[0] is null and the cast throws, which the outer catch
+                // reports.
+                XmlNodeList listaSentenciasScript = ((XmlElement)listaTagsScript[0]).GetElementsByTagName("Sentencia");
 
                 Console.WriteLine("Iniciando Proceso de Actualización de BD ...  ");
                 da = new DataAccess();
@@ -84,12 +85,12 @@ namespace MigracionEncryptedBDSIAG
                 OPEN_KEY(da);
                 
                 Console.WriteLine("Ejecutando Sentencias ...  ");
-                foreach (XmlElement xe in aux)
+                foreach (XmlElement sentencia in listaSentenciasScript)
                 {
                     try
                     {
-                        escribeEnArchivo.WriteLine(xe.InnerText);
-                        da.ExecuteQuery(xe.InnerText.ToString());
+                        escribeEnArchivo.WriteLine(sentencia.InnerText);
+                        da.ExecuteQuery(sentencia.InnerText);
 
                     }
                     catch (System.Exception ee)
@@ -98,10 +99,9 @@ namespace MigracionEncryptedBDSIAG
                         escribeEnArchivo.WriteLine(" ... " + System.Environment.NewLine);
                         Console.WriteLine(ee.Message + System.Environment.NewLine);
 
-                        // In this method exitoso is set when a statement fails. Execution stops at
-                        // the first failure, later statements never run, and the batch is rolled
-                        // back below.
-                        exitoso = true;
+                        // Execution stops at the first failure, later statements never run, and
+                        // the batch is rolled back below.
+                        errores = true;
                         break;
                     }
                 }
@@ -113,7 +113,7 @@ namespace MigracionEncryptedBDSIAG
                 // either commit or rollback.
                 CLOSE_KEY(da);
 
-                if (exitoso)
+                if (errores)
                 {
                     Console.WriteLine("Proceso de Actualización de Objetos de BD Terminado con Incidencias... Verificar log  ");
                     Console.WriteLine("Haciendo RollBack...");
@@ -138,7 +138,7 @@ namespace MigracionEncryptedBDSIAG
                 // The rollback is skipped when the failure flag is set, because that path has
                 // already rolled back.
                 if (da != null)
-                    if(!exitoso)
+                    if(!errores)
                         da.RollBackTransaction();
 
                 System.Console.WriteLine("Error en la ejecución de la Actualización de Objetos: " + ex.Message);

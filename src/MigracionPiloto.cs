@@ -52,7 +52,7 @@ namespace MigracionEncryptedBDSIAG
                 XmlNodeList listaTagsScript = xmlDocSentencias.GetElementsByTagName("Script");
                 // Only the first Script element is read. Without one this throws a
                 // NullReferenceException, also before any restart.
-                XmlNodeList listaSenteciasScript = ((XmlElement)listaTagsScript[0]).GetElementsByTagName("Sentencia");
+                XmlNodeList listaSentenciasScript = ((XmlElement)listaTagsScript[0]).GetElementsByTagName("Sentencia");
 
                 Console.WriteLine("Iniciando Proceso de restauración de BD ...  ");
                 string path = AppDomain.CurrentDomain.BaseDirectory;
@@ -99,14 +99,14 @@ namespace MigracionEncryptedBDSIAG
                     OPEN_KEY(conexionDao);
 
                     Console.WriteLine("Ejecutando Sentencias ...  ");
-                    foreach (XmlElement sentencia in listaSenteciasScript)
+                    foreach (XmlElement sentencia in listaSentenciasScript)
                     {
                         try
                         {
                             // Each statement is logged before it runs, so after a failure the last
                             // logged statement is the one that failed.
                             wLog.WriteLine(sentencia.InnerText);
-                            conexionDao.ExecuteQuery(sentencia.InnerText.ToString());
+                            conexionDao.ExecuteQuery(sentencia.InnerText);
                         }
                         catch (Exception e)
                         {
