@@ -91,14 +91,10 @@ namespace MigracionEncryptedBDSIAG
                 sqlCommand.CommandType = System.Data.CommandType.Text;
                 // 18000 seconds is 5 hours, so long backups and updates are not cut short.
                 sqlCommand.CommandTimeout = 18000;
-                bool lbResult = false;
 
                 sqlCommand.ExecuteNonQuery();
 
-                lbResult = true;
-
-
-                return lbResult;
+                return true;
 
 
             }

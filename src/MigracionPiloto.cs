@@ -55,7 +55,6 @@ namespace MigracionEncryptedBDSIAG
                 XmlNodeList listaSentenciasScript = ((XmlElement)listaTagsScript[0]).GetElementsByTagName("Sentencia");
 
                 Console.WriteLine("Iniciando Proceso de restauración de BD ...  ");
-                string path = AppDomain.CurrentDomain.BaseDirectory;
 
                 Console.WriteLine("Reiniciando Servicio de Windows ...  ");
                 // If the sync service is running, this call stops it; the second call after the
@@ -269,7 +268,6 @@ namespace MigracionEncryptedBDSIAG
         bool DROP_BDSIAG_2005(DataAccess conexionDao)
         {
             string sql = "", sqlPathData;
-            string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
             sqlPathData = rutaSQL();
             // Backup history is removed, then the session moves to master so it is not using the
             // database being dropped.

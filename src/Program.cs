@@ -24,9 +24,7 @@ namespace MigracionEncryptedBDSIAG
 
         private static string ReemplazaRutas(string strSentencia)
         {
-            string result = "";
-            result = strSentencia.Replace("@Ruta1", Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK");
-            return result;
+            return strSentencia.Replace("@Ruta1", Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\BDSIAG_2005.BAK");
         }
 
         /// <summary>
@@ -122,7 +120,6 @@ namespace MigracionEncryptedBDSIAG
         static bool DROP_BDSIAG_2005(DataAccess conexionDao)
         {
             string sql = "", sqlPathData;
-            string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
             sqlPathData = rutaSQL();
             sql = "EXEC msdb.dbo.sp_delete_database_backuphistory @database_name = N'BDSIAG_2005' " +
                         "USE [master] " +
@@ -149,7 +146,6 @@ namespace MigracionEncryptedBDSIAG
         /// </summary>
         static bool UPDATE_AUTHORITY(DataAccess conexionDao)
         {
-            string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
             String sqlPathData = rutaSQL();
 
             String sql = "USE [master]" + Environment.NewLine;
@@ -157,13 +153,11 @@ namespace MigracionEncryptedBDSIAG
             sql = sql + "exec sp_dropsrvrolemember 'NT AUTHORITY\\SYSTEM', sysadmin";
             conexionDao.ExecuteQuery(sql);
 
-            sql = "";
             sql = "USE [master]" + Environment.NewLine;
             sql = sql + "IF  EXISTS (SELECT * FROM sys.server_principals WHERE name = N'NT AUTHORITY\\SYSTEM')" + Environment.NewLine;
             sql = sql + "DROP LOGIN [NT AUTHORITY\\SYSTEM]";
             conexionDao.ExecuteQuery(sql);
 
-            sql = "";
             sql = "USE [master]" + Environment.NewLine;
             // BUILTIN group names are localized by Windows, so these names match only where the
             // groups carry these Spanish names.
@@ -171,7 +165,6 @@ namespace MigracionEncryptedBDSIAG
             sql = sql + "DROP LOGIN [BUILTIN\\Administradores]";
             conexionDao.ExecuteQuery(sql);
 
-            sql = "";
             sql = "USE [master]" + Environment.NewLine;
             sql = sql + "IF  EXISTS (SELECT * FROM sys.server_principals WHERE name = N'BUILTIN\\Usuarios')" + Environment.NewLine;
             sql = sql + "DROP LOGIN [BUILTIN\\Usuarios]";
